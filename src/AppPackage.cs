@@ -8,9 +8,12 @@ using Windows.Management.Deployment;
 using System.Threading;
 using System.IO;
 using Windows.Management;
-using MelsaRa.AppBuster.WinApp.Logic.MSI.ProductBuilder;
+using static MelsaRa.AppBuster.WinApp.Logic.MSI.ProductBuilder;
 using MelsaRa.AppBuster.WinApp.Support;
 using Windows.Storage;
+using System.Windows.Media.Imaging;
+using MelsaRa.AppBuster.LibEngine.App;
+using MelsaRa.Shared.Lib.UI.Support.Icons;
 
 namespace MelsaRa.AppBuster.WinApp
 {
@@ -199,6 +202,73 @@ namespace MelsaRa.AppBuster.WinApp
             }
         }
         public string AppIconBackgroundColor { get; set; } = "White";
+
+        /// <summary>
+        /// The first package's version for a store app, the parsed registry version for a desktop program.
+        /// </summary>
+        public System.Version Version
+        {
+            get
+            {
+                if (IsWindowsApp && Packages != null && Packages.Count > 0)
+                {
+                    PackageVersion version = Packages[0].Id.Version;
+                    return new System.Version(version.Major, version.Minor, version.Build, version.Revision);
+                }
+                else if (IsDesktopApp && System.Version.TryParse(ProductProperties[0].Version, out System.Version version))
+                {
+                    return version;
+                }
+                return null;
+            }
+        }
+
+        /// <summary>
+        /// One architecture per package, read from the same name tokens as GetPlatform.
+        /// </summary>
+        public IEnumerable<System.Reflection.ProcessorArchitecture> PackagePlatforms
+        {
+            get
+            {
+                return Packages.Select(package =>
+                    package.Id.FullName.Contains("_x64_") ? System.Reflection.ProcessorArchitecture.Amd64 :
+                    package.Id.FullName.Contains("_x86_") ? System.Reflection.ProcessorArchitecture.X86 :
+                    package.Id.FullName.Contains("_neutral_") ? System.Reflection.ProcessorArchitecture.MSIL :
+                    System.Reflection.ProcessorArchitecture.None);
+            }
+        }
+
+        /// <summary>
+        /// The logo at LogoPath, or null when there is none or it can't be read.
+        /// </summary>
+        public BitmapImage LogoBitmap
+        {
+            get
+            {
+                try
+                {
+                    return string.IsNullOrEmpty(LogoPath) ? null : AppIcon.GetIcon(LogoPath);
+                }
+                catch
+                {
+                    return null;
+                }
+            }
+        }
+
+        /// <summary>
+        /// True when the app can NOT be removed: a desktop program none of whose entries has an
+        /// uninstall string.
+        /// </summary>
+        public bool IsUninstallable
+        {
+            get { return IsDesktopApp && ProductProperties.All(p => string.IsNullOrWhiteSpace(p.UninstallString)); }
+        }
+
+        public RecommendationType Recommendation { get; set; } = RecommendationType.None;
+        public bool HasNoRecommendation { get { return Recommendation == RecommendationType.None; } }
+        public bool IsNewOrChanged { get; set; }
+        public OrphanedAppInfo OrphanedClassification { get; set; }
 
         //****************************************************************************************************************************************************************
         // **************************************** METHODS *************************************************************************************************

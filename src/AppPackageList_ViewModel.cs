@@ -1,6 +1,6 @@
 using MelsaRa.AppBuster.WinApp.Dialogs;
 using MelsaRa.AppBuster.WinApp.Logic;
-using MelsaRa.AppBuster.WinApp.View_Model;
+using MelsaRa.AppBuster.WinApp.ViewModel;
 using MelsaRa.Shared.Lib.Base.Security;
 using MelsaRa.Shared.Lib.UI.Support;
 using System;
@@ -17,7 +17,7 @@ namespace MelsaRa.AppBuster.WinApp
 	/// Observable list of package rows that is itself the grid's ItemsSource, so filtering and
 	/// sorting act on its default collection view.
 	/// </summary>
-	public class AppPackageList_ViewModel : System.Collections.ObjectModel.ObservableCollection<AppPackage_ViewModel>
+	public class AppPackageListVM : System.Collections.ObjectModel.ObservableCollection<AppPackageVM>
 	{
 		private MainWindow MainWindow;
 		private DataGrid DataGrid;
@@ -53,7 +53,7 @@ namespace MelsaRa.AppBuster.WinApp
 			Clear();
 			foreach (var package in appPackageList)
 			{
-				var appPackage = new AppPackage_ViewModel(DataGrid, this, package);
+				var appPackage = new AppPackageVM(DataGrid, this, package);
 				Add(appPackage);
 			}
 		}
@@ -102,9 +102,9 @@ namespace MelsaRa.AppBuster.WinApp
 		/// Includes selected apps whatever their install state, ordered by SortPriority so the
 		/// uninstall sequence is deterministic.
 		/// </summary>
-		public List<AppPackage_ViewModel> SelectedPackagesForUninstall { get { return this.Where(p => p.Selected).OrderBy(p => p.SortPriority).ToList(); } }
-		public List<AppPackage_ViewModel> SelectedPackagesForInstall { get { return this.Where(p => p.Selected && p.IsInstalledForCurrentUser == false).ToList(); } }
-		public List<AppPackage_ViewModel> SelectedPackages { get { return this.Where(p => p.Selected).ToList(); } }
+		public List<AppPackageVM> SelectedPackagesForUninstall { get { return this.Where(p => p.Selected == true).OrderBy(p => p.SortPriority).ToList(); } }
+		public List<AppPackageVM> SelectedPackagesForInstall { get { return this.Where(p => p.Selected == true && p.IsInstalledForCurrentUser == false).ToList(); } }
+		public List<AppPackageVM> SelectedPackages { get { return this.Where(p => p.Selected == true).ToList(); } }
 
 		public void RefreshDataGrid()
 		{
@@ -161,7 +161,7 @@ namespace MelsaRa.AppBuster.WinApp
 		{
 			bool result = true;
 
-			if (e is AppPackage_ViewModel package)
+			if (e is AppPackageVM package)
             {
 				// Filter out non-available apps
 				if (package.IsAvailableForInstall && !Shared.AppConfig.Settings.ShowAvailableAppsForInstall) return false;
@@ -203,7 +203,7 @@ namespace MelsaRa.AppBuster.WinApp
 				{
 					// Filter is already lower-case, so lowering the name and description makes the
 					// match case-insensitive.
-					if (package.Name.ToLower().IndexOf(Filter) >= 0 || package.Description.ToLower().IndexOf(Filter) >= 0)
+					if (package.DisplayName?.ToLower().IndexOf(Filter) >= 0 || package.Description.ToLower().IndexOf(Filter) >= 0)
 					{
 						package.SearchText = Filter;
 						result = true;
@@ -252,7 +252,7 @@ namespace MelsaRa.AppBuster.WinApp
 		{
 			try
 			{
-				AppPackage_ViewModel app = this.First(p => p.Fullname == fullname);
+				AppPackageVM app = this.First(p => p.Fullname == fullname);
 				if (app.Selected != value)
 				{
 					app.Selected = value;
@@ -277,7 +277,7 @@ namespace MelsaRa.AppBuster.WinApp
 		{
 			try
 			{
-				foreach (AppPackage_ViewModel package in this)
+				foreach (AppPackageVM package in this)
 				{
 					package.Selected = value;
 				}
@@ -295,7 +295,7 @@ namespace MelsaRa.AppBuster.WinApp
 			{
 				// ComponentType is treated as bit flags: an app matches when it shares any bit
 				// with the mask.
-				foreach (AppPackage_ViewModel app in this.Where(p => (p.ComponentType & recommendation) > 0))
+				foreach (AppPackageVM app in this.Where(p => (p.ComponentType & recommendation) > 0))
 				{
 					app.Selected = value;
 				}
@@ -316,7 +316,7 @@ namespace MelsaRa.AppBuster.WinApp
 			bool? result = null;
 			try
 			{
-				foreach (AppPackage_ViewModel app in this.Where(p => (p.ComponentType & recommendation) > 0))
+				foreach (AppPackageVM app in this.Where(p => (p.ComponentType & recommendation) > 0))
 				{
 					if (result == null)
 					{
@@ -330,6 +330,14 @@ namespace MelsaRa.AppBuster.WinApp
 			}
 			catch { }
 			return result;
+		}
+
+		/// <summary>
+		/// True when no app of the given type can be selected for removal.
+		/// </summary>
+		public bool GetNotUninstallable(ComponentType componentType)
+		{
+			return !this.Any(p => (p.ComponentType & componentType) > 0 && !p.IsSystemApp && !p.IsUninstallable);
 		}
 
 		public class InstallOrUninstallException : Exception
@@ -352,7 +360,7 @@ namespace MelsaRa.AppBuster.WinApp
 			{
 				int counter = 0;
 				int total = this.SelectedPackagesForUninstall.Count;
-				foreach (AppPackage_ViewModel app in SelectedPackagesForUninstall)
+				foreach (AppPackageVM app in SelectedPackagesForUninstall)
 				{
 					// Cancellation is only checked between packages, so the package in progress
 					// always completes.
@@ -364,7 +372,7 @@ namespace MelsaRa.AppBuster.WinApp
 						CurrentCount = counter + 1, 
 						TotalCount = total
 					});
-					currentName = app.Name;
+					currentName = app.DisplayName;
 					app.Uninstall(removalType);
 					worker.ReportProgress(0, new ActionDialog.Status() { Progress = ActionDialog.Status.ProgressType.FinishedPackage, Package = app });
 					counter++;
@@ -387,7 +395,7 @@ namespace MelsaRa.AppBuster.WinApp
 			{
 				int counter = 0;
 				int total = this.SelectedPackagesForInstall.Count;
-				foreach (AppPackage_ViewModel app in SelectedPackagesForInstall)
+				foreach (AppPackageVM app in SelectedPackagesForInstall)
 				{
 					// Cancellation is only checked between packages, so the package in progress
 					// always completes.
@@ -399,7 +407,7 @@ namespace MelsaRa.AppBuster.WinApp
 						CurrentCount = counter + 1, 
 						TotalCount = total
 					});
-					currentName = app.Name;
+					currentName = app.DisplayName;
 					app.Install();
 					worker.ReportProgress(0, new ActionDialog.Status() { Progress = ActionDialog.Status.ProgressType.FinishedPackage, Package = app });
 					counter++;

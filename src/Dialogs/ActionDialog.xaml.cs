@@ -6,7 +6,7 @@ using System.ComponentModel;
 using MelsaRa.AppBuster.WinApp.ViewModel;
 using MelsaRa.Shared.Lib.UI.Support;
 using MelsaRa.Shared.Lib.UI.Dialogs;
-using MelsaRa.AppBuster.LibEngine.App.AppPackage;
+using RemovalType = MelsaRa.AppBuster.WinApp.AppPackage.RemovalType;
 
 
 
@@ -70,12 +70,12 @@ public partial class ActionDialog
             // Each selected scope is appended in a fixed order, with a separator only between two
             // scopes. For example, CurrentUserMode plus RemoveForMachine gives user text,
             // separator, machine text. A null removal type adds no scope text.
-            if ((_RemovalType & RemovalType.CurrentUserMode) == RemovalType.CurrentUserMode)
+            if ((_RemovalType & RemovalType.CurrentUser) == RemovalType.CurrentUser)
             {
                 text += Properties.Resources.ActionDialog_Action_Uninstall_CurrentUser;
                 more = true;
             }
-            if ((_RemovalType & RemovalType.AllUsersMode) == RemovalType.AllUsersMode)
+            if ((_RemovalType & RemovalType.AllUsers) == RemovalType.AllUsers)
             {
                 if (more)
                     text += Properties.Resources.ActionDialog_Action_Uninstall_Separator;
@@ -83,7 +83,7 @@ public partial class ActionDialog
                 text += Properties.Resources.ActionDialog_Action_Uninstall_AllUser;
                 more = true;
             }
-            if ((_RemovalType & RemovalType.RemoveForMachine) == RemovalType.RemoveForMachine)
+            if ((_RemovalType & RemovalType.Machine) == RemovalType.Machine)
             {
                 if (more)
                     text += Properties.Resources.ActionDialog_Action_Uninstall_Separator;

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Security.Principal;
 using Windows.Management.Deployment;
 using MelsaRa.AppBuster.WinApp.Logic.MSI;
-using MelsaRa.AppBuster.WinApp.Logic.MSI.ProductBuilder;
+using static MelsaRa.AppBuster.WinApp.Logic.MSI.ProductBuilder;
 using MelsaRa.Shared.Lib.Base.Logging;
 using MelsaRa.Shared.Lib.Base.Security;
 

@@ -94,7 +94,7 @@ namespace MelsaRa.AppBuster.WinApp.ViewModel
             }
             catch (Exception ex)
             {
-                Logging.Internals.Log?.Error("Error while adding elements", ex);
+                Internals.Log?.Error("Error while adding elements", ex);
             }
 
             // Reached only after an exception. Callers get null, not an empty list.
@@ -1129,7 +1129,7 @@ namespace MelsaRa.AppBuster.WinApp.ViewModel
                 }
                 catch (Exception ex)
                 {
-                    Logging.Internals.Log?.Error("Error getting clipboard text", ex);
+                    Internals.Log?.Error("Error getting clipboard text", ex);
                 }
 
                 // Return text

@@ -33,7 +33,7 @@ namespace MelsaRa.AppBuster.WinApp.Logic.MSI
                 case RegistryHive.CurrentConfig:
                     key = new SafeRegistryHandle(NativeMethods.HKEY_CURRENT_CONFIG, true);
                     break;
-                case RegistryHive.DynData:
+                case (RegistryHive)unchecked((int)0x80000006): // DynData, which .NET no longer names
                     key = new SafeRegistryHandle(NativeMethods.HKEY_DYN_DATA, true);
                     break;
             }

@@ -1,0 +1,10 @@
+namespace MelsaRa.AppBuster.LibEngine.App
+{
+    public enum RecommendationType
+    {
+        None,
+        Optional,
+        Remove,
+        Used
+    }
+}
