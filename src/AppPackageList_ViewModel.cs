@@ -110,7 +110,10 @@ namespace MelsaRa.AppBuster.WinApp
 		{
 			using (WaitCursor wait = new WaitCursor())
 			{
-				CollectionViewSource.GetDefaultView(DataGrid.ItemsSource);
+				ICollectionView view = CollectionViewSource.GetDefaultView(DataGrid.ItemsSource);
+				view.GroupDescriptions.Clear();
+				if (IsGroupEnabled)
+					view.GroupDescriptions.Add(new PropertyGroupDescription("ComponentTypeText"));
                 DataGrid.SelectedIndex = -1;
                 RefreshFilter();
                 UpdateStats();
@@ -364,6 +367,9 @@ namespace MelsaRa.AppBuster.WinApp
 				{
 					// Cancellation is only checked between packages, so the package in progress
 					// always completes.
+					// While the cancel question holds the work (PauseEvent reset), the loop waits
+					// here until it is answered No or cancellation is requested.
+					while (!MainWindow.PauseEvent.WaitOne(100) && !worker.CancellationPending) { }
 					if (worker.CancellationPending) return false;
 					worker.ReportProgress(0, new ActionDialog.Status()
 					{ 
@@ -399,6 +405,9 @@ namespace MelsaRa.AppBuster.WinApp
 				{
 					// Cancellation is only checked between packages, so the package in progress
 					// always completes.
+					// While the cancel question holds the work (PauseEvent reset), the loop waits
+					// here until it is answered No or cancellation is requested.
+					while (!MainWindow.PauseEvent.WaitOne(100) && !worker.CancellationPending) { }
 					if (worker.CancellationPending) return false;
 					worker.ReportProgress(0, new ActionDialog.Status()
 					{ 

@@ -865,6 +865,8 @@ namespace MelsaRa.AppBuster.WinApp.ViewModel
                     RaisePropertyChanged("FileSizeApp");
                     RaisePropertyChanged("FileSizeData");
                     RaisePropertyChanged("TotalSize");
+                    // The statistics sum the sizes, so they are refreshed as each row's sizes arrive.
+                    ParentList?.UpdateStats();
                 });
 
                 // The calculation runs on a pool thread so that building the grid is not blocked

@@ -40,18 +40,19 @@ namespace MelsaRa.Shared.Lib.UI.Support
     /// </summary>
     public static class TextBlockHelper
     {
-        public static readonly DependencyProperty FormattedTextProperty = DependencyProperty.RegisterAttached(
-            "FormattedText", typeof(string), typeof(TextBlockHelper),
+        /// <summary>Markup shown through SetFormattedText, for bindings.</summary>
+        public static readonly DependencyProperty MarkupProperty = DependencyProperty.RegisterAttached(
+            "Markup", typeof(string), typeof(TextBlockHelper),
             new PropertyMetadata(null, (d, e) => SetFormattedText((TextBlock)d, (string)e.NewValue)));
 
-        public static string GetFormattedText(DependencyObject element)
+        public static string GetMarkup(DependencyObject element)
         {
-            return (string)element.GetValue(FormattedTextProperty);
+            return (string)element.GetValue(MarkupProperty);
         }
 
-        public static void SetFormattedText(DependencyObject element, string value)
+        public static void SetMarkup(DependencyObject element, string value)
         {
-            element.SetValue(FormattedTextProperty, value);
+            element.SetValue(MarkupProperty, value);
         }
 
         public static void SetFormattedText(TextBlock textBlock, string text)
