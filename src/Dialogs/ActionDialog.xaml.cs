@@ -68,7 +68,7 @@ public partial class ActionDialog
             var text = Properties.Resources.ActionDialog_Action_Uninstall;
             var more = false;
             // Each selected scope is appended in a fixed order, with a separator only between two
-            // scopes. For example, CurrentUserMode plus RemoveForMachine gives user text,
+            // scopes. For example, CurrentUser plus Machine gives user text,
             // separator, machine text. A null removal type adds no scope text.
             if ((_RemovalType & RemovalType.CurrentUser) == RemovalType.CurrentUser)
             {
