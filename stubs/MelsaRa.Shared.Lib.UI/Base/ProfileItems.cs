@@ -13,7 +13,7 @@ namespace MelsaRa.Shared.Lib.Base
     /// </summary>
     public class ProfileItems : List<ProfileItem>
     {
-        public const string KeyPrefix = "ProfileItem_";
+        private const string KeyPrefix = "ProfileItem_";
         private const string SeparatorSuffix = "_Separator";
 
         public ProfileItems(ResourceManager resourceManager)
