@@ -183,6 +183,7 @@ namespace MelsaRa.AppBuster.WinApp
             dialog.FinishProgress = () =>
             {
                 dialog.Close();
+                GroupCheckBox.IsChecked = true;
                 Task.Run(LoadList);
             };
 
