@@ -186,7 +186,7 @@ namespace MelsaRa.AppBuster.WinApp
         {
             get
             {
-                if (IsWindowsApp && Packages != null && Packages[0] != null)
+                if (IsWindowsApp && Packages != null && Packages.Count > 0)
                 {
                     // A four-part version taken from the first package, for example 1.2.3.0.
                     return new Version(Packages[0].Id.Version.Major, Packages[0].Id.Version.Minor, Packages[0].Id.Version.Build, Packages[0].Id.Version.Revision).ToString();
@@ -494,6 +494,7 @@ namespace MelsaRa.AppBuster.WinApp
             if (deploymentOperation.Status == AsyncStatus.Error)
             {
                 var deploymentResult = deploymentOperation.GetResults();
+                throw new InvalidOperationException(deploymentResult.ErrorText, deploymentOperation.ErrorCode);
             }
 
         }
@@ -606,26 +607,32 @@ namespace MelsaRa.AppBuster.WinApp
         private int StartApp(String sPath, bool bRunAsAdmin)
         {
             var argumentsList = SplitExeAndArguments(sPath);
+            // An empty uninstall string gives no line: there is nothing to start.
+            if (argumentsList.Count == 0) return -1;
 
             System.Diagnostics.ProcessStartInfo processStartInfo = new System.Diagnostics.ProcessStartInfo();
-            processStartInfo.UseShellExecute = false;
+            // The runas verb (elevation) takes effect only through the Windows shell.
+            processStartInfo.UseShellExecute = bRunAsAdmin && OperatingSystem.IsWindows();
             // Only the first line of the command is used. Its first field is the executable and
             // the remaining fields become the arguments.
             processStartInfo.FileName = argumentsList[0][0];
             if (argumentsList[0].Length > 1)
             {
                 // Blanking the executable slot keeps it out of the joined argument string, which
-                // therefore starts with a space.
+                // therefore starts with a space. The parser took the quotes off an argument with a
+                // space, so they are put back.
                 argumentsList[0][0] = "";
-                processStartInfo.Arguments = String.Join(" ", argumentsList[0]);
+                processStartInfo.Arguments = String.Join(" ", argumentsList[0].Select(argument => argument.Contains(' ') ? "\"" + argument + "\"" : argument));
             }
             if (bRunAsAdmin)
                 processStartInfo.Verb = "runas";
             try
             {
-                System.Diagnostics.Process process = System.Diagnostics.Process.Start(processStartInfo);
-                process.WaitForExit();
-                return process.ExitCode;
+                using (System.Diagnostics.Process process = System.Diagnostics.Process.Start(processStartInfo))
+                {
+                    process.WaitForExit();
+                    return process.ExitCode;
+                }
             }
             catch { return -1; }
         }

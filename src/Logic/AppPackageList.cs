@@ -51,11 +51,6 @@ namespace MelsaRa.AppBuster.WinApp.Logic
                 {
                     QueryInstalledPackagesCurrentUser();
                 }
-               
-                // Registry (desktop) programs are scanned after store packages and go through
-                // their own AddItem overload, so the two kinds are never merged with each other.
-                QueryInstalledSetupPackages();
-              
             }
             catch (System.UnauthorizedAccessException)
             {
@@ -64,8 +59,12 @@ namespace MelsaRa.AppBuster.WinApp.Logic
             catch (Exception ex)
             {
                 Internals.Log?.Error("packageManager.FindPackages() failed", ex);
-                return;
             }
+
+            // Registry (desktop) programs are scanned after store packages, also when their query
+            // failed, and go through their own AddItem overload, so the two kinds are never merged
+            // with each other.
+            QueryInstalledSetupPackages();
         }
 
         private void QueryInstalledSetupPackages()
@@ -305,7 +304,7 @@ namespace MelsaRa.AppBuster.WinApp.Logic
                     {
                         ioctPackage.ComponentType = ComponentType.SystemApp;
                     }
-                    else if (ioctPackage.InstalledLocation.ToLowerInvariant().Contains(Support.FileOps.WindowsFolderPath))
+                    else if (ioctPackage.InstalledLocation?.ToLowerInvariant().Contains(Support.FileOps.WindowsFolderPath) == true)
                     {
                         ioctPackage.ComponentType = ComponentType.SystemApp;
                     }

@@ -153,7 +153,8 @@ namespace MelsaRa.AppBuster.WinApp.Logic
                                     displayname = displayname.Replace("AppName", "AppTitle");
                                 }
 
-                                name = ExtractDisplayName(path, winPackage, displayname);
+                                // A plain name, not a resource reference, is the display name itself.
+                                name = displayname.Contains("ms-resource") ? ExtractDisplayName(path, winPackage, displayname) : displayname;
                                 if (name != "")
                                 {
                                     DisplayName = name;
@@ -177,7 +178,7 @@ namespace MelsaRa.AppBuster.WinApp.Logic
                         return;
                     }
 
-                    if (Executable != "")
+                    if (!string.IsNullOrEmpty(Executable))
                     {
                         FileVersionInfo FileVersion = FileVersionInfo.GetVersionInfo(Executable);
                         if (FileVersion.FileDescription != string.Empty)
@@ -318,7 +319,8 @@ namespace MelsaRa.AppBuster.WinApp.Logic
             string keyToFind2 = String.Format("ms-resource://{0}/{1}", package.Id.Name, tmpKey);
             retValue = NativeMethods.ExtractStringFromPRIFile(priFile, keyToFind2);
 
-            return retValue;
+            // Unresolved gives "", so that the callers go on to the next lookup.
+            return retValue ?? "";
         }
     }
 }

@@ -56,10 +56,10 @@ namespace MelsaRa.AppBuster.WinApp.ViewModel
                 // added.
                 foreach (ProfileItem profileItem in profileItems)
                 {
-                    if (ProfileItems.IsSeparator(profileItem.Key) && !before)
+                    if (ProfileItems.IsSeparator(profileItem.Key))
                     {
                         // Add empty line before the separator
-                        if (lines != 0)
+                        if (lines != 0 && !before)
                         {
                             // An empty Info has no label and no content, so its IsValid is false,
                             // which marks it as a spacer row.
@@ -712,8 +712,8 @@ namespace MelsaRa.AppBuster.WinApp.ViewModel
                 {
                     foreach (var package in AppPackage.Packages)
                     {
-                        // There is no separator between packages, so a second package's Name
-                        // follows the previous FullName directly.
+                        // Each package starts on a line of its own.
+                        if (desc.Length > 0) desc += Environment.NewLine;
                         desc += package.Id.Name + Environment.NewLine;
                         desc += package.Id.FullName;
                     }
@@ -823,7 +823,7 @@ namespace MelsaRa.AppBuster.WinApp.ViewModel
         {
             get
             {
-                return AppPackage?.FileSizeApp ?? AppPackage?.FileSizeData ?? 0;
+                return (AppPackage?.FileSizeApp ?? 0) + (AppPackage?.FileSizeData ?? 0);
             }
         }
 

@@ -36,11 +36,11 @@ namespace WinApp.Tests
         }
 
         [Fact]
-        public void Uninstall_AnUninstallerThatCannotStart_DoesNotStopTheNextEntry()
+        public void Uninstall_AnUninstallerThatCannotStart_OrAnEmptyUninstallString_DoesNotStopTheNextEntry()
         {
             string file = TempFile();
 
-            DesktopProgram(Path.Combine(Path.GetTempPath(), "missing-uninstaller.exe"), $"rm \"{file}\"").Uninstall(AppPackage.RemovalType.CurrentUser);
+            DesktopProgram(Path.Combine(Path.GetTempPath(), "missing-uninstaller.exe"), "", $"rm \"{file}\"").Uninstall(AppPackage.RemovalType.CurrentUser);
 
             Assert.False(File.Exists(file));
         }

@@ -47,8 +47,8 @@ namespace MelsaRa.AppBuster.WinApp.UI.Controls
             var frameworkList = frameworkApps as IList<AppPackageVM> ?? frameworkApps.ToList();
 
             long installedStorage = SumStorage(installedList);
-            long hiddenStorage = 0;
-            long orphanedStorage = 0;
+            long hiddenStorage = SumStorage(hiddenApps);
+            long orphanedStorage = SumStorage(orphanedApps);
             long systemStorage = SumStorage(systemList);
             long frameworkStorage = SumStorage(frameworkList);
 
