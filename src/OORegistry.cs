@@ -43,13 +43,14 @@ namespace MelsaRa.AppBuster.WinApp
 					currentKey = currentKey + nodename;
 					if (WriteAccessCache.ContainsKey(rk) && WriteAccessCache[rk].ContainsKey(currentKey) && WriteAccessCache[rk][currentKey] == false) return false;
 
-					RegistryKey currentNode = OpenKey(rk).OpenSubKey(currentKey, false);
+					using RegistryKey baseKey = OpenKey(rk);
+					using RegistryKey currentNode = baseKey.OpenSubKey(currentKey, false);
 					// Checking stops at the first prefix that does not exist. If every existing
 					// ancestor is writable, the path counts as writable.
 					if (currentNode == null) break;
 					// Opening with write access throws when it is denied. The opened key is not
 					// used.
-					OpenKey(rk).OpenSubKey(currentKey, true);
+					baseKey.OpenSubKey(currentKey, true)?.Dispose();
 					currentKey = currentKey + "\\";
 				}
 				
@@ -72,7 +73,9 @@ namespace MelsaRa.AppBuster.WinApp
 		{
 			try
 			{
-				return OpenKey(rk).OpenSubKey(subKey, false) != null;
+				using (RegistryKey baseKey = OpenKey(rk))
+				using (RegistryKey key = baseKey.OpenSubKey(subKey, false))
+					return key != null;
 			}
 			catch
 			{
@@ -84,7 +87,8 @@ namespace MelsaRa.AppBuster.WinApp
 		{
 			try
 			{
-				RegistryKey key = OpenKey(rk).OpenSubKey(subKeyName, false);
+				using RegistryKey baseKey = OpenKey(rk);
+				using RegistryKey key = baseKey.OpenSubKey(subKeyName, false);
 				if (key == null) return null;
 				try
 				{
@@ -120,18 +124,23 @@ namespace MelsaRa.AppBuster.WinApp
 					currentKey = currentKey + nodename;
 					// CreateSubKey opens existing levels writable and creates missing ones, so the
 					// whole path exists afterwards.
-					currentNode = OpenKey(rk).CreateSubKey(currentKey);
+					currentNode?.Dispose();
+					using (RegistryKey baseKey = OpenKey(rk))
+						currentNode = baseKey.CreateSubKey(currentKey);
 					currentKey = currentKey + "\\";
 				}
 
 				// Save the value
-				if (kindValue == RegistryValueKind.Unknown)
+				using (currentNode)
 				{
-					currentNode.SetValue(keyName, value);
-				}
-				else
-				{
-					currentNode.SetValue(keyName, value, kindValue);
+					if (kindValue == RegistryValueKind.Unknown)
+					{
+						currentNode.SetValue(keyName, value);
+					}
+					else
+					{
+						currentNode.SetValue(keyName, value, kindValue);
+					}
 				}
 				return true;
 			}
@@ -149,7 +158,8 @@ namespace MelsaRa.AppBuster.WinApp
 			try
 			{
 				// Open subKey as read-write
-				RegistryKey rkSubKey = OpenKey(rk).CreateSubKey(subKey);
+				using RegistryKey baseKey = OpenKey(rk);
+				using RegistryKey rkSubKey = baseKey.OpenSubKey(subKey, true);
 
 				// If the RegistrySubKey doesn't exists -> (true)
 				if (rkSubKey == null) return true;
@@ -173,7 +183,8 @@ namespace MelsaRa.AppBuster.WinApp
 				// Copy first and delete only on success, so a failed copy leaves the source
 				// untouched. If the delete fails, both keys remain.
 				if (!CopyKey(parentKey, subKey, newSubKey)) return false;
-				OpenKey(parentKey).DeleteSubKeyTree(subKey);
+				using (RegistryKey baseKey = OpenKey(parentKey))
+					baseKey.DeleteSubKeyTree(subKey);
 				return true;
 			}
 			catch
@@ -190,9 +201,10 @@ namespace MelsaRa.AppBuster.WinApp
 			{
 				// The destination is created before the source is opened, so a missing source
 				// leaves an empty destination and returns false.
-				RegistryKey destinationKey = OpenKey(parentKey).CreateSubKey(keyNameDestination);
-				RegistryKey sourceKey = OpenKey(parentKey).OpenSubKey(keyNameSource);
-				return CopyKeyRecursive(sourceKey, destinationKey);
+				using (RegistryKey baseKey = OpenKey(parentKey))
+				using (RegistryKey destinationKey = baseKey.CreateSubKey(keyNameDestination))
+				using (RegistryKey sourceKey = baseKey.OpenSubKey(keyNameSource))
+					return CopyKeyRecursive(sourceKey, destinationKey);
 			}
 			catch
 			{
@@ -209,7 +221,8 @@ namespace MelsaRa.AppBuster.WinApp
 				// Copy values
 				foreach (string valueName in sourceKey.GetValueNames())
 				{
-					var valueData = sourceKey.GetValue(valueName);
+					// Read unexpanded, so an expandable string keeps its variable references.
+					var valueData = sourceKey.GetValue(valueName, null, RegistryValueOptions.DoNotExpandEnvironmentNames);
 					// The original kind is kept, so a DWord stays a DWord instead of being
 					// inferred from the .NET type.
 					RegistryValueKind valueKind = sourceKey.GetValueKind(valueName);
@@ -219,10 +232,12 @@ namespace MelsaRa.AppBuster.WinApp
 				// Copy subkeys recursively
 				foreach (string subKeyName in sourceKey.GetSubKeyNames())
 				{
-					RegistryKey sourceSubKey = sourceKey.OpenSubKey(subKeyName);
-					RegistryKey destinationSubKey = destinationKey.CreateSubKey(subKeyName);
-					// A failure aborts the copy without undoing the parts already written.
-					if (!CopyKeyRecursive(sourceSubKey, destinationSubKey)) return false;
+					using (RegistryKey sourceSubKey = sourceKey.OpenSubKey(subKeyName))
+					using (RegistryKey destinationSubKey = destinationKey.CreateSubKey(subKeyName))
+					{
+						// A failure aborts the copy without undoing the parts already written.
+						if (!CopyKeyRecursive(sourceSubKey, destinationSubKey)) return false;
+					}
 				}
 
 				return true;

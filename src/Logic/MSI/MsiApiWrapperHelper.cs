@@ -1,4 +1,5 @@
 using System;
+using System.Text;
 
 namespace MelsaRa.AppBuster.WinApp.Logic.MSI
 {
@@ -36,12 +37,11 @@ namespace MelsaRa.AppBuster.WinApp.Logic.MSI
 
             // A 256-character buffer; longer property values are not read.
             Int32 iLength = 256;
-            // The buffer is space-filled so trailing unused space can be trimmed off afterward.
-            string sbUILevelBuffer = new string(' ', iLength);
+            StringBuilder sbUILevelBuffer = new StringBuilder(iLength);
             // The product code is wrapped in braces because Guid.ToString() yields the form
             // without them; any nonzero result gives an empty string.
-            if (NativeMethods.MsiGetProductInfo("{" + produktCode + "}", attribute, sbUILevelBuffer, out iLength) != 0) return string.Empty;
-            return sbUILevelBuffer.Trim().Trim(new[] { '\0' });
+            if (NativeMethods.MsiGetProductInfo("{" + produktCode + "}", attribute, sbUILevelBuffer, ref iLength) != 0) return string.Empty;
+            return sbUILevelBuffer.ToString().Trim();
         }
 
         public struct MsiProductInfo

@@ -122,6 +122,7 @@ namespace MelsaRa.AppBuster.WinApp.Logic.MSI
                 // The buffer is freed after the SID is resolved because the SID pointer lies
                 // inside it.
                 Marshal.FreeHGlobal(userInfo);
+                NativeMethods.CloseHandle(UserToken);
                 return sreturn;
             }
             catch (Exception ex)
@@ -156,6 +157,11 @@ namespace MelsaRa.AppBuster.WinApp.Logic.MSI
             {
                 MelsaRa.Shared.Lib.Base.Logging.Internals.Log?.Error(ex);
             }
+            finally
+            {
+                // The converted SID is allocated with LocalAlloc, which FreeHGlobal releases.
+                Marshal.FreeHGlobal(pBSID);
+            }
             return username;
         }
 
@@ -167,7 +173,10 @@ namespace MelsaRa.AppBuster.WinApp.Logic.MSI
             IntPtr strPtr;
             NativeMethods.ConvertSidToStringSid(byteSid, out strPtr);
 
-            return Marshal.PtrToStringAuto(strPtr);
+            string stringSid = Marshal.PtrToStringAuto(strPtr);
+            // The string is allocated with LocalAlloc, which FreeHGlobal releases.
+            Marshal.FreeHGlobal(strPtr);
+            return stringSid;
         }
 
         private static string GetStringSidForUsername(string username)
@@ -190,8 +199,10 @@ namespace MelsaRa.AppBuster.WinApp.Logic.MSI
             byte[] Sid = new byte[cbSid];
             // The domain buffer is grown to the reported length before the second call.
             referencedDomainName.EnsureCapacity((int)cchReferencedDomainName);
-            NativeMethods.LookupAccountName(null, username, Sid, ref cbSid, referencedDomainName,
-               ref cchReferencedDomainName, out sidUse);
+            // An account that no longer resolves, such as a deleted user, has no SID.
+            if (!NativeMethods.LookupAccountName(null, username, Sid, ref cbSid, referencedDomainName,
+               ref cchReferencedDomainName, out sidUse))
+                throw new System.ComponentModel.Win32Exception();
             return Sid;
         }
         private static IEnumerable<string> GetLocalGroups()

@@ -68,13 +68,13 @@ namespace MelsaRa.AppBuster.WinApp.Logic.MSI
         #endregion Registry
 
         /// <summary>
-        /// The buffer is passed as a string that the native side writes into; length is only an out
-        /// value here, so the call sees whatever size the native default reads from it.
+        /// The native side writes the value into buffer; length passes the buffer's size in
+        /// characters and returns the length of the value.
         /// </summary>
         [DllImport("msi", CharSet = CharSet.Auto)]
         public static extern Int32 MsiGetProductInfo(string product,
-            string attribute, string buffer,
-            out Int32 length);
+            string attribute, StringBuilder buffer,
+            ref Int32 length);
 
         #region Terminal Services API Functions
 
@@ -136,6 +136,9 @@ namespace MelsaRa.AppBuster.WinApp.Logic.MSI
         /// </summary>
         [DllImport("wtsapi32.dll", SetLastError = true)]
         public static extern bool WTSQueryUserToken(UInt32 sessionId, out IntPtr token);
+
+        [DllImport("kernel32.dll", SetLastError = true)]
+        public static extern bool CloseHandle(IntPtr handle);
 
         /// <summary>
         /// Layout must match the native SID_AND_ATTRIBUTES: a pointer followed by a 32-bit
@@ -298,7 +301,7 @@ namespace MelsaRa.AppBuster.WinApp.Logic.MSI
         #region Unmanaged member
 
         /// <summary>
-        /// Field order and types fix the marshalled layout; the user SID is held here as an int.
+        /// Field order and types fix the marshalled layout; the user SID is held here as a pointer.
         /// </summary>
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
         public struct USER_INFO_23
@@ -340,7 +343,7 @@ namespace MelsaRa.AppBuster.WinApp.Logic.MSI
             /// <summary>
             /// Points to a SID_AND_ATTRIBUTES structure specifying the SID of the user account, and its attributes
             /// </summary>
-            public int usri23_user_sid;
+            public IntPtr usri23_user_sid;
         }
 
         /// <summary>

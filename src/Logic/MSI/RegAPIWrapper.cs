@@ -8,11 +8,13 @@ namespace MelsaRa.AppBuster.WinApp.Logic.MSI
     {
 
         /// <summary>
-        /// Reads the last write time of a key under the given hive and registry view.
+        /// Reads the last write time of a key under the given hive and registry view; DateTime.MinValue,
+        /// the value of a date that is not known, when the key can't be opened.
         /// </summary>
         public static DateTime GetRegKeyLastWriteTime(RegistryView registryView, RegistryHive hive, string regkeyname)
         {
             SafeRegistryHandle key = null;
+            SafeRegistryHandle subKey = null;
             switch (hive)
             {
                 case RegistryHive.ClassesRoot:
@@ -40,7 +42,6 @@ namespace MelsaRa.AppBuster.WinApp.Logic.MSI
 
             try
             {
-                SafeRegistryHandle subKey;
                 // Zero leaves the view choice to the default of the process.
                 uint wow = 0;
                 if (registryView ==
@@ -55,9 +56,8 @@ namespace MelsaRa.AppBuster.WinApp.Logic.MSI
                     wow = NativeMethods.KEY_WOW64_32KEY;
                 }
 
-                // The result code is not checked; the time read afterwards depends on the open
-                // succeeding.
-                NativeMethods.RegOpenKeyEx(key, regkeyname, 0, NativeMethods.KEY_READ | wow, out subKey);
+                if (NativeMethods.RegOpenKeyEx(key, regkeyname, 0, NativeMethods.KEY_READ | wow, out subKey) != 0)
+                    return DateTime.MinValue;
                 uint classLength = 0;
                 uint subKeyCount = 0;
                 uint[] lastWriteTimeBuffer = new uint[2];
@@ -72,6 +72,7 @@ namespace MelsaRa.AppBuster.WinApp.Logic.MSI
             }
             finally
             {
+                subKey?.Dispose();
                 // Closes the predefined root handle that was wrapped with ownership.
                 if (key != null && !key.IsClosed)
                 {
