@@ -119,14 +119,14 @@ namespace MelsaRa.AppBuster.WinApp
 				string[] nodeNames = subKey.Split('\\');
 				RegistryKey currentNode = null;
 				string currentKey = "";
+				using RegistryKey baseKey = OpenKey(rk);
 				foreach (var nodename in nodeNames)
 				{
 					currentKey = currentKey + nodename;
 					// CreateSubKey opens existing levels writable and creates missing ones, so the
 					// whole path exists afterwards.
 					currentNode?.Dispose();
-					using (RegistryKey baseKey = OpenKey(rk))
-						currentNode = baseKey.CreateSubKey(currentKey);
+					currentNode = baseKey.CreateSubKey(currentKey);
 					currentKey = currentKey + "\\";
 				}
 
