@@ -217,13 +217,13 @@ namespace MelsaRa.AppBuster.WinApp.Logic
             // the AppPackage and reads the manifest. Later ones are only slotted into its Packages
             // list, so the shown name, logo and type always come from whichever package of the
             // family was enumerated first.
-            var ioctPackage = FindByBeginningOfFamilyName(package.Id.FamilyName);
-            if (ioctPackage != null)
+            var appPackage = FindByBeginningOfFamilyName(package.Id.FamilyName);
+            if (appPackage != null)
             {
                 Internals.Log?.Debug("AddItem: Add package to existing package family");
                 int replaceindex = 0;
                 bool replacePackage = false;
-                foreach (var p in ioctPackage.Packages)
+                foreach (var p in appPackage.Packages)
                 {
                     if (ComparePackages(package, p))
                     {
@@ -231,7 +231,7 @@ namespace MelsaRa.AppBuster.WinApp.Logic
                         // version, or the same version and an x64 name. Inserting it at that index
                         // keeps the list sorted so the most preferred build comes first and older
                         // or other-architecture builds follow.
-                        ioctPackage.Packages.Insert(replaceindex, package);
+                        appPackage.Packages.Insert(replaceindex, package);
                         replacePackage = true;
                         break;
                     }
@@ -239,7 +239,7 @@ namespace MelsaRa.AppBuster.WinApp.Logic
                 }
                 if (!replacePackage)
                 {
-                    ioctPackage.Packages.Add(package);
+                    appPackage.Packages.Add(package);
                 }
                 // Returns false for a merge so the caller does not count it. UpdateStats then only
                 // counts distinct families, not individual packages.
@@ -251,37 +251,37 @@ namespace MelsaRa.AppBuster.WinApp.Logic
                 try
                 {
 
-                    ioctPackage = new AppPackage(ComponentType.WindowsApp);
+                    appPackage = new AppPackage(ComponentType.WindowsApp);
 
-                    ioctPackage.Packages.Add(package);
+                    appPackage.Packages.Add(package);
 
                     Internals.Log?.Debug("Package found: {0}", package.Id.FamilyName);
 
-                    var rootdir = new AppxManifestInfo();
+                    var manifestInfo = new AppxManifestInfo();
 
-                    rootdir.GetMetroAppname(package);
-                    ioctPackage.FamilyName = package.Id.FamilyName;
+                    manifestInfo.GetMetroAppname(package);
+                    appPackage.FamilyName = package.Id.FamilyName;
                     // An empty DisplayName means the manifest declared a framework. Null means the
                     // manifest or path could not be read.
-                    ioctPackage.DisplayName = rootdir?.DisplayName;
-                    ioctPackage.Publisher = rootdir?.Publisher;
-                    ioctPackage.Fullname = package.Id.FullName;
-                    ioctPackage.Executable = rootdir?.Executable;
+                    appPackage.DisplayName = manifestInfo?.DisplayName;
+                    appPackage.Publisher = manifestInfo?.Publisher;
+                    appPackage.Fullname = package.Id.FullName;
+                    appPackage.Executable = manifestInfo?.Executable;
                     try
                     {
-                        ioctPackage.InstalledDate = package?.InstalledDate.LocalDateTime;
+                        appPackage.InstalledDate = package?.InstalledDate.LocalDateTime;
                     }
                     catch
                     {
-                        ioctPackage.InstalledDate = null;
+                        appPackage.InstalledDate = null;
                     }
-                    ioctPackage.LogoPath = rootdir?.LogoPath;
+                    appPackage.LogoPath = manifestInfo?.LogoPath;
 
-                    ioctPackage.InstalledLocation = rootdir?.InstalledLocation;
+                    appPackage.InstalledLocation = manifestInfo?.InstalledLocation;
 
-                    if (!string.IsNullOrEmpty(rootdir.BackgroundColor))
+                    if (!string.IsNullOrEmpty(manifestInfo.BackgroundColor))
                     {
-                        ioctPackage.AppIconBackgroundColor = rootdir.BackgroundColor;
+                        appPackage.AppIconBackgroundColor = manifestInfo.BackgroundColor;
                     }
 
                     // The checks below are ordered. Framework wins first, then the listed family
@@ -290,52 +290,52 @@ namespace MelsaRa.AppBuster.WinApp.Logic
                     // is still reported as a system app.
                     if (package.IsFramework)
                     {
-                        ioctPackage.ComponentType = ComponentType.FrameworkApp;
+                        appPackage.ComponentType = ComponentType.FrameworkApp;
                     }
-                    else if (ioctPackage.FamilyName.ToLowerInvariant().Contains("Microsoft.WindowsStore_".ToLowerInvariant()))
+                    else if (appPackage.FamilyName.ToLowerInvariant().Contains("Microsoft.WindowsStore_".ToLowerInvariant()))
                     {
-                        ioctPackage.ComponentType = ComponentType.SystemApp;
+                        appPackage.ComponentType = ComponentType.SystemApp;
                     }
-                    else if (ioctPackage.FamilyName.ToLowerInvariant().Contains("Microsoft.SecHealthUI_".ToLowerInvariant()))
+                    else if (appPackage.FamilyName.ToLowerInvariant().Contains("Microsoft.SecHealthUI_".ToLowerInvariant()))
                     {
-                        ioctPackage.ComponentType = ComponentType.SystemApp;
+                        appPackage.ComponentType = ComponentType.SystemApp;
                     }
-                    else if (ioctPackage.FamilyName.ToLowerInvariant().Contains("Microsoft.MicrosoftEdge.".ToLowerInvariant()))
+                    else if (appPackage.FamilyName.ToLowerInvariant().Contains("Microsoft.MicrosoftEdge.".ToLowerInvariant()))
                     {
-                        ioctPackage.ComponentType = ComponentType.SystemApp;
+                        appPackage.ComponentType = ComponentType.SystemApp;
                     }
-                    else if (ioctPackage.InstalledLocation?.ToLowerInvariant().Contains(Support.FileOps.WindowsFolderPath) == true)
+                    else if (appPackage.InstalledLocation?.ToLowerInvariant().Contains(Support.FileOps.WindowsFolderPath) == true)
                     {
-                        ioctPackage.ComponentType = ComponentType.SystemApp;
+                        appPackage.ComponentType = ComponentType.SystemApp;
                     }
-                    else if (rootdir.AppListEntry == "none")
+                    else if (manifestInfo.AppListEntry == "none")
                     {
-                        ioctPackage.ComponentType = ComponentType.HiddenApp;
+                        appPackage.ComponentType = ComponentType.HiddenApp;
                     }
                     else
                     {
-                        ioctPackage.ComponentType = ComponentType.WindowsApp;
+                        appPackage.ComponentType = ComponentType.WindowsApp;
                     }
 
-                    ioctPackage.PackageUsers = packageUsers;
+                    appPackage.PackageUsers = packageUsers;
 
                     // IsInstalledForCurrentUser is only reset when a user list is supplied. With a
                     // null list it keeps the AppPackage default.
                     if(packageUsers !=null)
                     {
-                        ioctPackage.IsInstalledForCurrentUser = false;
+                        appPackage.IsInstalledForCurrentUser = false;
 
                         foreach (PackageUserInformation_LORVAVIK packageUserInformation in packageUsers)
                         {
                             if (packageUserInformation.UserSecurityId == UserSID)
                             {
-                                ioctPackage.IsInstalledForCurrentUser = packageUserInformation.InstallState == Windows.Management.Deployment.PackageInstallState.Installed;
+                                appPackage.IsInstalledForCurrentUser = packageUserInformation.InstallState == Windows.Management.Deployment.PackageInstallState.Installed;
                                 break;
                             }
                         }
                     }                                  
                    
-                    Add(ioctPackage);                  
+                    Add(appPackage);                  
 
                     return true;
                 }
