@@ -292,13 +292,13 @@ namespace MelsaRa.AppBuster.WinApp
 			}
 		}
 
-		public void SetSelected(ComponentType recommendation, bool value)
+		public void SetSelected(ComponentType componentType, bool value)
 		{
 			try
 			{
 				// ComponentType is treated as bit flags: an app matches when it shares any bit
 				// with the mask.
-				foreach (AppPackageVM app in this.Where(p => (p.ComponentType & recommendation) > 0))
+				foreach (AppPackageVM app in this.Where(p => (p.ComponentType & componentType) > 0))
 				{
 					app.Selected = value;
 				}
@@ -314,12 +314,12 @@ namespace MelsaRa.AppBuster.WinApp
 		/// Returns the common Selected value of the matching apps, or null when they disagree or
 		/// when no app matches.
 		/// </summary>
-		public bool? GetSelected(ComponentType recommendation)
+		public bool? GetSelected(ComponentType componentType)
 		{
 			bool? result = null;
 			try
 			{
-				foreach (AppPackageVM app in this.Where(p => (p.ComponentType & recommendation) > 0))
+				foreach (AppPackageVM app in this.Where(p => (p.ComponentType & componentType) > 0))
 				{
 					if (result == null)
 					{
