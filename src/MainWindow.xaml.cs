@@ -190,7 +190,7 @@ namespace MelsaRa.AppBuster.WinApp
             worker.DoWork += (s, args) => args.Cancel = actionType == ActionDialog.ActionType.Uninstall
                 ? !PackageListVM.Uninstall(worker, removalType.Value)
                 : !PackageListVM.Install(worker);
-            worker.ProgressChanged += dialog.RunBackup_Worker_ProgressChanged;
+            worker.ProgressChanged += dialog.Worker_ProgressChanged;
             worker.RunWorkerCompleted += (s, args) =>
             {
                 if (args.Error != null)
@@ -200,7 +200,7 @@ namespace MelsaRa.AppBuster.WinApp
                         message = error.NameOfApplication + ": " + message;
                     dialog.SetStatus(new ActionDialog.Status { Progress = ActionDialog.Status.ProgressType.AbortedByError, ErrorMessage = message });
                 }
-                dialog.RunBackup_Worker_RunWorkerCompleted(s, args);
+                dialog.Worker_RunWorkerCompleted(s, args);
             };
 
             PauseEvent.Set();

@@ -174,7 +174,7 @@ public partial class ActionDialog
 
     #region Public Methods
 
-    public void RunBackup_Worker_ProgressChanged(object sender, ProgressChangedEventArgs e)
+    public void Worker_ProgressChanged(object sender, ProgressChangedEventArgs e)
     {
         // UserState must be a Status, because any other object fails the cast.
         var status = (Status)e.UserState!;
@@ -205,7 +205,7 @@ public partial class ActionDialog
     }
 
 
-    public void RunBackup_Worker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
+    public void Worker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
     {
         FinishRun(e.Cancelled);
     }
