@@ -37,11 +37,11 @@ namespace MelsaRa.AppBuster.WinApp.Logic.MSI
 
             // A 256-character buffer; longer property values are not read.
             Int32 iLength = 256;
-            StringBuilder sbUILevelBuffer = new StringBuilder(iLength);
+            StringBuilder sbValueBuffer = new StringBuilder(iLength);
             // The product code is wrapped in braces because Guid.ToString() yields the form
             // without them; any nonzero result gives an empty string.
-            if (NativeMethods.MsiGetProductInfo("{" + produktCode + "}", attribute, sbUILevelBuffer, ref iLength) != 0) return string.Empty;
-            return sbUILevelBuffer.ToString().Trim();
+            if (NativeMethods.MsiGetProductInfo("{" + produktCode + "}", attribute, sbValueBuffer, ref iLength) != 0) return string.Empty;
+            return sbValueBuffer.ToString().Trim();
         }
 
         public struct MsiProductInfo
