@@ -94,8 +94,7 @@ namespace MelsaRa.AppBuster.WinApp
 				{
 					// A missing value also gives null, so null cannot distinguish a missing key, a
 					// missing value or an error.
-					var result = key.GetValue(valueName);
-					return result;
+					return key.GetValue(valueName);
 				}
 				catch
 				{

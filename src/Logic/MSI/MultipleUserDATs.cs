@@ -33,7 +33,7 @@ namespace MelsaRa.AppBuster.WinApp.Logic.MSI
                 // marshalled record size.
                 var dataSize = Marshal.SizeOf(typeof(NativeMethods.WTS_SESSION_INFO));
 
-                var current = (IntPtr)ppSessionInfo;
+                var current = ppSessionInfo;
 
                 if (retval != 0)
                 {
@@ -252,7 +252,7 @@ namespace MelsaRa.AppBuster.WinApp.Logic.MSI
 
             var dataSize = Marshal.SizeOf(typeof(NativeMethods.LOCALGROUP_MEMBERS_INFO_2));
 
-            var current = (IntPtr)groupMemberInfoPtr;
+            var current = groupMemberInfoPtr;
 
             for (int i = 0; i < entries; i++)
             {
